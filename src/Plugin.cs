@@ -2724,7 +2724,7 @@ public class Plugin : BaseUnityPlugin
     {
         try
         {
-            var pair = new Pair { A = a, B = b, CA = Solid(a), CB = Solid(b), What = what };
+            var pair = new Pair { A = a, B = b, CA = Solid(a), CB = Solid(b), What = what, Close = true };
             if (pair.CA.Length == 0 || pair.CB.Length == 0)
             {
                 return null;

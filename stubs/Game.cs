@@ -135,17 +135,31 @@ public class Character : MonoBehaviour
 public class CharacterAnimations : MonoBehaviour
 {
     private static readonly int Lean = Animator.StringToHash("Floor Lean Forward");
+    private readonly List<(Transform Bone, Vector3 Position, Quaternion Rotation)> _pose = new List<(Transform, Vector3, Quaternion)>();
     private Character character;
 
+    /// <summary>The standing pose is the skeleton below the hip as it is when this is added.</summary>
     private void Awake()
     {
         character = GetComponent<Character>();
+        foreach (Transform bone in character.refs.hip.GetComponentsInChildren<Transform>(true))
+        {
+            if (bone != character.refs.hip.transform)
+            {
+                _pose.Add((bone, bone.localPosition, bone.localRotation));
+            }
+        }
     }
 
-    /// <summary>Standing animation: no forward lean.</summary>
+    /// <summary>Standing animation: every bone below the hip back in the standing pose, no forward lean.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        foreach ((Transform bone, Vector3 position, Quaternion rotation) in _pose)
+        {
+            bone.localPosition = position;
+            bone.localRotation = rotation;
+        }
         character.refs.animator.SetFloat(Lean, 0f);
     }
 

@@ -242,6 +242,9 @@ namespace UnityEngine
 
         public Vector3 linearVelocity { get; set; }
 
+        /// <summary>Share of the velocity lost per second, standing in for drag and ground friction.</summary>
+        public float linearDamping { get; set; }
+
         /// <summary>An acceleration changes the velocity by force times the physics step, whatever the mass.</summary>
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -281,14 +284,15 @@ namespace UnityEngine
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => Ignored.Contains(Key(collider1, collider2));
 
         /// <summary>
-        /// Moves every rigidbody by its velocity over the step. New positions are worked out first
-        /// and set parents first, so a child is not moved twice.
+        /// Damps every rigidbody's velocity and moves the body by it over the step. New positions are
+        /// worked out first and set parents first, so a child is not moved twice.
         /// </summary>
         public static void Simulate(float step)
         {
             var next = new Vector3[Bodies.Count];
             for (int i = 0; i < Bodies.Count; i++)
             {
+                Bodies[i].linearVelocity *= Mathf.Clamp01(1f - Bodies[i].linearDamping * step);
                 next[i] = Bodies[i].position + Bodies[i].linearVelocity * step;
             }
             for (int i = 0; i < Bodies.Count; i++)

@@ -51,9 +51,7 @@ namespace Example
             }
             else if (command == "look" && word.Length == 2)
             {
-                Character target = Find(word[1]);
-                Scene.Look(me, target.Head);
-                Interaction.instance.currentHovered = target.GetComponent<CharacterInteractible>();
+                Scene.Aim(Find(word[1]));
             }
             else if (command == "prompt" && hovered != null)
             {

@@ -78,6 +78,13 @@ namespace Example
             c.data.lookDirection_Flat = flat.normalized;
         }
 
+        /// <summary>Turns the local scout towards the target and makes it the hovered interactible.</summary>
+        public static void Aim(Character target)
+        {
+            Look(Character.localCharacter, target.Head);
+            Interaction.instance.currentHovered = target.GetComponent<CharacterInteractible>();
+        }
+
         public static void SetProperty(Character c, string key, object value)
         {
             c.refs.view.Owner.SetCustomProperties(new Hashtable { { key, value } });

@@ -96,6 +96,7 @@ namespace Tests
         [Fact]
         public void Job6_ARemoteHugIsReadAndTheChatLineShowsOncePerFiveSeconds()
         {
+            const string line = @"\[chat\] .*Ben is coming in with a hug";
             Remote(Ben, "evrodor", View(Ana));
             Scene.Run(0.1f);
             Assert.Contains("Ben hugs Ana", Log);
@@ -103,12 +104,12 @@ namespace Tests
             Scene.Run(0.1f);
             Remote(Ben, "evrodor", View(Ana));
             Scene.Run(0.1f);
-            Assert.Single(Regex.Matches(Log, @"\[chat\] .*Ben is coming in with a hug"));
+            Assert.Single(Regex.Matches(Log, line));
             Remote(Ben, "evrodor", 0);
             Scene.Run(5f);
             Remote(Ben, "evrodor", View(Ana));
             Scene.Run(0.1f);
-            Assert.Equal(2, Regex.Matches(Log, @"\[chat\] .*Ben is coming in with a hug").Count);
+            Assert.Equal(2, Regex.Matches(Log, line).Count);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 // The rules the jobs rest on: chat-command matching, refusals, target picking and group places.
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using Example;
 using Photon.Pun;
 using UnityEngine;
@@ -29,7 +30,7 @@ namespace Tests
             Assert.Equal(-2, Property(Ana, "evrodor"));
             Chat("/HUG  ");
             Assert.Contains("hug end: /hug typed again", Log);
-            Assert.DoesNotContain("[chat] Ana: /", Log.Replace("[chat] Ana: /hugs", "").Replace("[chat] Ana: /holdhandsx", ""));
+            Assert.Equal(2, Regex.Matches(Log, @"\[chat\] Ana: /").Count);
         }
 
         [Fact]

@@ -429,7 +429,7 @@ namespace EVRODOR
                         }
                         pose = new Pose();
                         pose.ItemPos = it.defaultPos;
-                        pose.HandR = right.localPosition;
+                        pose.HandR = Vector3.Scale(right.localPosition, it.transform.lossyScale);
                         pose.HandL = Vector3.Scale(left.localPosition, it.transform.lossyScale);
                         pose.RFwd = it.transform.InverseTransformDirection(right.forward);
                         pose.RUp = it.transform.InverseTransformDirection(right.up);

@@ -659,7 +659,7 @@ namespace EVRODOR
         {
             try
             {
-                Pair p = new Pair { A = a, B = b, CA = Solid(a), CB = Solid(b) };
+                Pair p = new Pair { A = a, B = b, CA = Solid(a), CB = Solid(b), Close = true };
                 // A scout with no solid collider gives no pair, and no collisions are changed.
                 if (p.CA.Length == 0 || p.CB.Length == 0) return null;
                 CollideOrNot(p, false);

@@ -3124,8 +3124,7 @@ public class Plugin : BaseUnityPlugin
         {
             return;
         }
-        int clasp = CLASP_PCT;
-        if (h.OwnPose && clasp > 0 && Body(c, BodypartType.Hand_L, out Bodypart handL) && Body(c, BodypartType.Hand_R, out Bodypart handR))
+        if (h.OwnPose && CLASP_PCT > 0 && Body(c, BodypartType.Hand_L, out Bodypart handL) && Body(c, BodypartType.Hand_R, out Bodypart handR))
         {
             Vector3 gap = handR.Rig.position - handL.Rig.position;
             float dist = gap.magnitude;
@@ -3134,13 +3133,12 @@ public class Plugin : BaseUnityPlugin
             // m/s² on each hand, towards the other.
             if (over > 0.03f && dist > 0.001f)
             {
-                Vector3 pull = gap / dist * (Mathf.Min(CLASP_K * over, CLASP_MAX) * clasp * 0.01f);
+                Vector3 pull = gap / dist * (Mathf.Min(CLASP_K * over, CLASP_MAX) * CLASP_PCT * 0.01f);
                 handL.AddForce(pull, ForceMode.Acceleration);
                 handR.AddForce(-pull, ForceMode.Acceleration);
             }
         }
-        int pullPct = PULL_PCT;
-        if (!c.IsLocal || !h.Active || pullPct <= 0 || h.Target == null)
+        if (!c.IsLocal || !h.Active || PULL_PCT <= 0 || h.Target == null)
         {
             return;
         }
@@ -3167,7 +3165,7 @@ public class Plugin : BaseUnityPlugin
                 relVel = c.refs.hip.Rig.linearVelocity - other.hip.Rig.linearVelocity;
             }
             relVel.y = 0f;
-            Vector3 force = Vector3.ClampMagnitude(offset * HOLD_K - relVel * HOLD_DAMP, HOLD_MAX) * (pullPct * 0.01f);
+            Vector3 force = Vector3.ClampMagnitude(offset * HOLD_K - relVel * HOLD_DAMP, HOLD_MAX) * (PULL_PCT * 0.01f);
             if (force.sqrMagnitude < 1e-08f)
             {
                 return;
@@ -3195,14 +3193,14 @@ public class Plugin : BaseUnityPlugin
             }
             // Dist 0.5 with no closing speed gives 25 * 0.14 = 3.5 m/s² towards the partner; below
             // 0.36 m the sign flips and pushes away.
-            amount = Mathf.Clamp(HOLD_K * (h.Dist - restDist) - HOLD_DAMP * closing, -HOLD_MAX, HOLD_MAX) * pullPct * 0.01f;
+            amount = Mathf.Clamp(HOLD_K * (h.Dist - restDist) - HOLD_DAMP * closing, -HOLD_MAX, HOLD_MAX) * PULL_PCT * 0.01f;
         }
         else
         {
             // Dist 0.75 gives far 0.5 and 3 m/s², or 6 once mutual; from 1 m on it is the full 6
             // (12).
             float far = Mathf.Clamp01((h.Dist - PULL_REST) / PULL_RANGE);
-            amount = PULL_ACC * pullPct * 0.01f * far * (Mutual(c, h) ? PULL_MUTUAL : 1f);
+            amount = PULL_ACC * PULL_PCT * 0.01f * far * (Mutual(c, h) ? PULL_MUTUAL : 1f);
         }
         if (amount == 0f)
         {

@@ -1377,12 +1377,11 @@ public class Plugin : BaseUnityPlugin
             _propYaw = yaw;
             if (PhotonNetwork.LocalPlayer != null)
             {
-                Photon.Realtime.Player local = PhotonNetwork.LocalPlayer;
                 var props = new Hashtable();
                 props.Add(PROP, viewId);
                 props.Add(PROP_SIDE, side);
                 props.Add(PROP_YAW, yaw);
-                local.SetCustomProperties(props);
+                PhotonNetwork.LocalPlayer.SetCustomProperties(props);
             }
         }
         catch (Exception ex)
@@ -3737,12 +3736,11 @@ public class Plugin : BaseUnityPlugin
             {
                 return;
             }
-            Photon.Realtime.Player local = PhotonNetwork.LocalPlayer;
             var props = new Hashtable();
             props.Add(PROP_HO, offer);
             props.Add(PROP_HR, right);
             props.Add(PROP_HL, left);
-            local.SetCustomProperties(props);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(props);
             _hhO = offer;
             _hhR = right;
             _hhL = left;

@@ -3922,7 +3922,7 @@ public class Plugin : BaseUnityPlugin
                 }
             }
             Holds.TryGetValue(c, out Hold hold);
-            if (!(c.data != null && !c.data.dead) || (offer == 0 && right == 0 && left == 0))
+            if (c.data == null || c.data.dead || (offer == 0 && right == 0 && left == 0))
             {
                 if (hold != null && hold.Active)
                 {
@@ -4367,7 +4367,7 @@ public class Plugin : BaseUnityPlugin
                 if (blend <= 0f || other == null || !GripPoint(c, hand, other, out Vector3 grip, out Vector3 inward))
                 {
                     // The right hand's fingers stay posed while the offer pose still uses them.
-                    if (hand != 0 || !(hold.OfferBlend > 0f))
+                    if (hand != 0 || hold.OfferBlend <= 0f)
                     {
                         ReleaseHandFingers(arms, hand);
                     }

@@ -1134,12 +1134,11 @@ namespace EVRODOR
         {
             // No forces until the pose is at least half blended in.
             if (h.Blend < 0.5f) return;
-            int prof = CLASP_PCT;
 
             // The pose: the two hands drawn back together once they are pulled
             // further apart than the targets.
             Bodypart l, rg;
-            if (h.OwnPose && prof > 0 && Body(c, BodypartType.Hand_L, out l) && Body(c, BodypartType.Hand_R, out rg))
+            if (h.OwnPose && CLASP_PCT > 0 && Body(c, BodypartType.Hand_L, out l) && Body(c, BodypartType.Hand_R, out rg))
             {
                 Vector3 d = rg.Rig.position - l.Rig.position;
                 float dist = d.magnitude;
@@ -1149,17 +1148,16 @@ namespace EVRODOR
                     // The pull only starts once the hands are more than 3 cm beyond the pose
                     // distance. It is 150 per metre over, capped at 50. For example, 10 cm over
                     // gives 15 m/s². It is applied equal and opposite to the two hands.
-                    Vector3 f = d / dist * (Mathf.Min(CLASP_K * over, CLASP_MAX) * prof * 0.01f);
+                    Vector3 f = d / dist * (Mathf.Min(CLASP_K * over, CLASP_MAX) * CLASP_PCT * 0.01f);
                     l.AddForce(f, ForceMode.Acceleration);
                     rg.AddForce(-f, ForceMode.Acceleration);
                 }
             }
 
             // The pull towards the other, for my own character only.
-            int emb = PULL_PCT;
             // Only my own scout is pulled, and only while the hug is active, not while it fades
             // out.
-            if (!c.IsLocal || !h.Active || emb <= 0) return;
+            if (!c.IsLocal || !h.Active || PULL_PCT <= 0) return;
             float pull;
             if (h.Close)
             {
@@ -1173,14 +1171,14 @@ namespace EVRODOR
                 // this is 25 × 0.20 = 5 m/s² inwards. At 0.20 m it is -4, which pushes apart. A
                 // positive approach means closing, so it is subtracted.
                 float hold = Mathf.Clamp(HOLD_K * (h.Dist - want) - HOLD_DAMP * approach, -HOLD_MAX, HOLD_MAX);
-                pull = hold * emb * 0.01f;
+                pull = hold * PULL_PCT * 0.01f;
             }
             else
             {
                 // 0 at a gap of 0.5 m or less, 1 at 1.0 m or more. For example, 0.75 m gives 0.5,
                 // and when both hug that makes 6 × 0.5 × 2 = 6 m/s².
                 float near = Mathf.Clamp01((h.Dist - PULL_REST) / PULL_RANGE);
-                pull = PULL_ACC * (emb * 0.01f) * near * (Mutual(c, h) ? PULL_MUTUAL : 1f);
+                pull = PULL_ACC * (PULL_PCT * 0.01f) * near * (Mutual(c, h) ? PULL_MUTUAL : 1f);
             }
             if (pull == 0f) return;
 

@@ -436,8 +436,8 @@ namespace EVRODOR
                         pose.LFwd = it.transform.InverseTransformDirection(left.forward);
                         pose.LUp = it.transform.InverseTransformDirection(left.up);
                         pose.HasRot = true;
-                        pose.Source = "item '" + POSE_ITEM + "' (pos " + V(pose.ItemPos) +
-                                      ", Hand_L " + V(pose.HandL) + ", Hand_R " + V(pose.HandR) +
+                        pose.Source = "item '" + POSE_ITEM + "' (pos " + VectorText(pose.ItemPos) +
+                                      ", Hand_L " + VectorText(pose.HandL) + ", Hand_R " + VectorText(pose.HandR) +
                                       ", right-hand only " + it.rightHandOnly + ")";
                         break;
                     }
@@ -455,7 +455,7 @@ namespace EVRODOR
             return pose;
         }
 
-        static string V(Vector3 v) { return "(" + v.x.ToString("0.00") + " " + v.y.ToString("0.00") + " " + v.z.ToString("0.00") + ")"; }
+        static string VectorText(Vector3 v) { return "(" + v.x.ToString("0.00") + " " + v.y.ToString("0.00") + " " + v.z.ToString("0.00") + ")"; }
 
         // ---- per-frame: stop conditions, lookups, blend --------------------
 

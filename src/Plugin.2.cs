@@ -1065,22 +1065,22 @@ namespace EVRODOR
                     {
                         // Around the other's back: a little behind their chest,
                         // spread to both sides, a little lower.
-                        Vector3 sh = other + toTarget * (EMB_BACK_CM * 0.01f) + hipOffset;
-                        float shHalf = EMB_SIDE_CM * 0.01f;
-                        Vector3 shR = sh + right * shHalf + Vector3.up * (EMB_RIGHT_UP_CM * 0.01f);
-                        Vector3 shL = sh - right * shHalf + Vector3.up * (EMB_LEFT_UP_CM * 0.01f);
+                        Vector3 back = other + toTarget * (EMB_BACK_CM * 0.01f) + hipOffset;
+                        float spread = EMB_SIDE_CM * 0.01f;
+                        Vector3 embraceR = back + right * spread + Vector3.up * (EMB_RIGHT_UP_CM * 0.01f);
+                        Vector3 embraceL = back - right * spread + Vector3.up * (EMB_LEFT_UP_CM * 0.01f);
                         // The hand targets follow the leaning upper body only when hand and head
                         // hang under it in the hierarchy.
                         if (tilt != 0f && h.Nested)
                         {
                             Quaternion tq = Quaternion.AngleAxis(-tilt, right);
                             Vector3 c0 = upper.transform.position;
-                            shR = c0 + tq * (shR - c0);
-                            shL = c0 + tq * (shL - c0);
+                            embraceR = c0 + tq * (embraceR - c0);
+                            embraceL = c0 + tq * (embraceL - c0);
                         }
                         // The hands go from the item pose to the back by the embrace blend alone.
-                        handR = Vector3.Lerp(handR, shR, h.CloseBlend);
-                        handL = Vector3.Lerp(handL, shL, h.CloseBlend);
+                        handR = Vector3.Lerp(handR, embraceR, h.CloseBlend);
+                        handL = Vector3.Lerp(handL, embraceL, h.CloseBlend);
                     }
 
                     r.IKHandTargetRight.position = handR;
@@ -1100,15 +1100,15 @@ namespace EVRODOR
                     if (tilt != 0f && upper != null) upper.transform.RotateAround(upper.transform.position, right, tilt);
 
                     // The head: tilted about the hug line, nodded in about the sideways line.
-                    Bodypart pitch;
-                    if (Body(c, BodypartType.Head, out pitch))
+                    Bodypart head;
+                    if (Body(c, BodypartType.Head, out head))
                     {
-                        float twist = EMB_TILT_DEG * w;
+                        float headTilt = EMB_TILT_DEG * w;
                         float nod = EMB_NOD_DEG * w;
                         // The tilt is about the hug line, 40° × w, and the nod about the sideways
                         // line, 8° × w.
-                        if (twist != 0f) pitch.transform.RotateAround(pitch.transform.position, toTarget, twist);
-                        if (nod != 0f) pitch.transform.RotateAround(pitch.transform.position, right, nod);
+                        if (headTilt != 0f) head.transform.RotateAround(head.transform.position, toTarget, headTilt);
+                        if (nod != 0f) head.transform.RotateAround(head.transform.position, right, nod);
                     }
                 }
 
